@@ -1,0 +1,84 @@
+/*
+ * A rules-menu row that shows and steps the points given for one lower finishing place, chosen by
+ * PlaceIndex. Reading, comparing and changing the value are all handed to EightPlayerModePlugin.
+ * Init uses reflection to find the base class's private name label and button. LateUpdate then
+ * colors the name when that button is the current UI selection.
+ */
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using BepInEx;
+using BepInEx.Unity.Mono;
+using Game;
+using HarmonyLib;
+using Menus.UI.Rules;
+using System.Reflection.Emit;
+using LanleVo.EightPlayers;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using TMPro;
+using UI;
+using UI.Networking;
+using UnityEngine.UI;
+
+
+namespace LanleVo.EightPlayers
+{
+    public sealed class DynamicRacePlaceRuleOption : GameRulesOption
+    {
+        Graphic nameGraphic;
+        GameObject optionButtonObject;
+        Color deselectedNameColor;
+        bool hasDeselectedNameColor;
+        /// <summary>
+        /// Selects which finishing place this row edits. It is set from outside and passed
+        /// unchanged to every plugin call.
+        /// </summary>
+        internal int PlaceIndex { get; set; }
+        public override int CompareToDefaultValue(GameManagerNetworkVariables.CustomGameRules currentRules)
+        { return EightPlayerModePlugin.CompareDynamicTailScoreToDefault(currentRules, PlaceIndex); }
+        public override string ValueLabel(GameManagerNetworkVariables.CustomGameRules currentRules)
+        {
+            // A dash is shown when the ExtendRacingPoints setting is missing or turned off.
+            // Otherwise the current score for this place is shown.
+            return EightPlayerModePlugin.ExtendRacingPoints == null || !EightPlayerModePlugin.ExtendRacingPoints.Value ? "—" :
+                EightPlayerModePlugin.GetDynamicTailScore(currentRules, PlaceIndex).ToString();
+        }
+        public override void PreviousValue(ref GameManagerNetworkVariables.CustomGameRules currentRules)
+        { EightPlayerModePlugin.AdjustDynamicTailScore(currentRules, PlaceIndex, -1); }
+        public override void NextValue(ref GameManagerNetworkVariables.CustomGameRules currentRules)
+        { EightPlayerModePlugin.AdjustDynamicTailScore(currentRules, PlaceIndex, 1); }
+        public override void ValidateValue(ref GameManagerNetworkVariables.CustomGameRules currentRules) { }
+        public override void ApplyValue(ref GameManagerNetworkVariables.CustomGameRules currentRules) { }
+
+        public override void Init(GameManagerNetworkVariables.CustomGameRules currentRules, UnityEngine.Events.UnityAction onEnter)
+        {
+            base.Init(currentRules, onEnter);
+            // The base class fields "nameLabel" and "customButton" are private, so they are read
+            // by name. If either field is not found, its reference stays null.
+            var field = AccessTools.Field(typeof(GameRulesOption), "nameLabel");
+            nameGraphic = field == null ? null : field.GetValue(this) as Graphic;
+            // The color at Init is taken as the color when the row is not selected. LateUpdate
+            // uses it to restore the name when selection moves away.
+            if (nameGraphic != null) { deselectedNameColor = nameGraphic.color; hasDeselectedNameColor = true; }
+            var buttonField = AccessTools.Field(typeof(GameRulesOption), "customButton");
+            Component button = buttonField == null ? null : buttonField.GetValue(this) as Component;
+            optionButtonObject = button == null ? null : button.gameObject;
+        }
+
+        void LateUpdate()
+        {
+            // The method does nothing unless Init found a name label.
+            if (nameGraphic == null || !hasDeselectedNameColor) return;
+            EventSystem eventSystem = EventSystem.current;
+            bool selected = eventSystem != null && optionButtonObject != null &&
+                eventSystem.currentSelectedGameObject == optionButtonObject;
+            // A fixed dark color is used while this row's button is selected, and the saved color
+            // is used otherwise. A missing EventSystem or button counts as not selected.
+            nameGraphic.color = selected
+                ? new Color(0.05882353f, 0.14901961f, 0.16862746f, 1f)
+                : deselectedNameColor;
+        }
+    }
+
+}
