@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using Game;
+using Menus;
+using Unity.Netcode;
+using UnityEngine;
+using Utils.Networking;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LanleVo.EightPlayers.Tests
+{
+    /// <summary>
+    /// Starts the game at its main menu and loads the plug-in through the loader from a plugins
+    /// folder of its own; destroys the plug-in at the end. The console is captured as the log.
+    /// </summary>
+    public class PluginSession : IDisposable
+    {
+        private readonly StringWriter log = new StringWriter();
+        private readonly TextWriter console = Console.Out;
+        protected readonly string GameRoot = Path.Combine(Path.GetTempPath(), "eightplayers-" + Guid.NewGuid().ToString("N"));
+
+        public PluginSession() : this(null) { }
+
+        protected PluginSession(string configText)
+        {
+            Console.SetOut(log);
+            string plugins = Path.Combine(GameRoot, "BepInEx", "plugins");
+            Directory.CreateDirectory(plugins);
+            File.Copy(typeof(EightPlayerModePlugin).Assembly.Location, Path.Combine(plugins, "EightPlayers.dll"));
+            if (configText != null)
+            {
+                Directory.CreateDirectory(Path.Combine(GameRoot, "BepInEx", "config"));
+                File.WriteAllText(ConfigPath, configText);
+            }
+            GameStartup.Launch();
+            BeforeLoad();
+            Chainloader.Start(GameRoot);
+        }
+
+        protected virtual void BeforeLoad() { }
+
+        protected string ConfigPath => Path.Combine(GameRoot, "BepInEx", "config", "lanlevo.eightplayers.cfg");
+        protected string Log => log.ToString();
+        protected static GameManager Manager => GameManager.instance;
+
+        protected static T Find<T>() where T : UnityEngine.Object
+        {
+            return Resources.FindObjectsOfTypeAll<T>().First();
+        }
+
+        protected static void Frames(int count) { EngineLoop.RunFrames(count); }
+
+        /// <summary>The main menu's own online host entry, then remote players joining.</summary>
+        protected static void HostOnline(int players)
+        {
+            Find<MainMenu>().HostNetworkGame().Wait();
+            for (int index = 1; index < players; index++) JoinRemote();
+        }
+
+        /// <summary>A player on another machine asks to join the online host.</summary>
+        protected static bool JoinRemote()
+        {
+            GameObject remote = new GameObject("Remote client");
+            NetworkManager network = remote.AddComponent<NetworkManager>();
+            network.NetworkConfig.NetworkTransport = remote.AddComponent<OnlineNetworkTransport>();
+            return network.StartClient();
+        }
+
+        public virtual void Dispose()
+        {
+            if (Chainloader.ManagerObject != null) UnityEngine.Object.Destroy(Chainloader.ManagerObject);
+            EngineLoop.RunFrames(1);
+            Console.SetOut(console);
+            try { Directory.Delete(GameRoot, true); } catch (IOException) { }
+        }
+    }
+}
