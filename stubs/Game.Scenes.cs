@@ -223,7 +223,7 @@ namespace Game
             for (int index = 0; index < NativePlayers; index++)
                 scoreBoard.playersScoreElements[index].playerScoreIndicator = scoreBoard.playersScoreIndicators[index];
             GameManager.instance.scoreBoardMenu = scoreBoard;
-            Activate(finish, podium, selection);
+            Activate(finish, podium, selection, board);
         }
 
         private static PlayerScoreElement ScoreRow(Transform parent, int index, FloatingLayout layout)

@@ -41,6 +41,7 @@ namespace Game
             instance = this;
             networkManager.ConnectionApprovalCallback = ConnectionApprovalCheck.ApproveConnection;
             networkManager.OnClientConnectedCallback += SpawnPlayerServerRpc;
+            networkManager.OnClientDisconnectCallback += DespawnPlayer;
         }
 
         /// <summary>Listens on the given transport as host, adds the host's own player and opens the lobby.</summary>
@@ -81,6 +82,15 @@ namespace Game
             DontDestroyOnLoad(playerObject);
             playerObject.SetActive(true);
             Players.Add(player);
+        }
+
+        /// <summary>A client that left takes its player with it.</summary>
+        public void DespawnPlayer(ulong clientId)
+        {
+            PlayerData player = Players.FirstOrDefault(candidate => candidate.clientId == clientId);
+            if (player == null) return;
+            Players.Remove(player);
+            Destroy(player.gameObject);
         }
 
         public Component GetPlayerCursor(int playerIndex)

@@ -54,6 +54,7 @@ namespace Unity.Netcode
         /// <summary>Answers whether a client asking to join is let in.</summary>
         public Func<ulong, bool> ConnectionApprovalCallback;
         public event Action<ulong> OnClientConnectedCallback;
+        public event Action<ulong> OnClientDisconnectCallback;
 
         public bool StartHost()
         {
@@ -82,7 +83,7 @@ namespace Unity.Netcode
         public void Shutdown()
         {
             foreach (NetworkManager client in clients.ToList()) client.Shutdown();
-            if (host != null) host.clients.Remove(this);
+            if (host != null && host.clients.Remove(this)) host.OnClientDisconnectCallback?.Invoke(LocalClientId);
             Hosts.Remove(this);
             host = null;
             IsListening = IsServer = IsClient = false;
