@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Bootstrap;
+using HarmonyLib;
 using Game;
 using Menus;
 using Unity.Netcode;
@@ -52,6 +54,18 @@ namespace LanleVo.EightPlayers.Tests
             return Resources.FindObjectsOfTypeAll<T>().First();
         }
 
+        protected static T Named<T>(string name) where T : Component
+        {
+            return Resources.FindObjectsOfTypeAll<T>().First(component => component.name == name);
+        }
+
+        /// <summary>Game methods that still carry one of the plug-in's patches.</summary>
+        protected static MethodBase[] PluginPatchedMethods()
+        {
+            return Harmony.GetAllPatchedMethods()
+                .Where(method => Harmony.GetPatchInfo(method).Owners.Contains(EightPlayerModePlugin.PluginGuid)).ToArray();
+        }
+
         protected static void Frames(int count) { EngineLoop.RunFrames(count); }
 
         /// <summary>The main menu's own online host entry, then remote players joining.</summary>
@@ -61,13 +75,19 @@ namespace LanleVo.EightPlayers.Tests
             for (int index = 1; index < players; index++) JoinRemote();
         }
 
-        /// <summary>A player on another machine asks to join the online host.</summary>
-        protected static bool JoinRemote()
+        /// <summary>A player on another machine asks to join the online host; null when refused.</summary>
+        protected static NetworkManager JoinRemote()
         {
-            GameObject remote = new GameObject("Remote client");
+            return Remote<OnlineNetworkTransport>(false);
+        }
+
+        /// <summary>A network peer on another machine, as a client or as a host.</summary>
+        protected static NetworkManager Remote<TTransport>(bool host) where TTransport : NetworkTransport
+        {
+            GameObject remote = new GameObject("Remote peer");
             NetworkManager network = remote.AddComponent<NetworkManager>();
-            network.NetworkConfig.NetworkTransport = remote.AddComponent<OnlineNetworkTransport>();
-            return network.StartClient();
+            network.NetworkConfig.NetworkTransport = remote.AddComponent<TTransport>();
+            return (host ? network.StartHost() : network.StartClient()) ? network : null;
         }
 
         public virtual void Dispose()
