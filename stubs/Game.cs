@@ -353,9 +353,10 @@ namespace Utils.Networking
     {
         public static bool ApproveConnection(ulong clientId) { return !CheckIfGameIsFull(); }
 
+        /// <summary>Full at the current mode's cap, and never above four.</summary>
         public static bool CheckIfGameIsFull()
         {
-            return Game.GameManager.Players.Count >= 4;
+            return Game.GameManager.Players.Count >= Mathf.Min(4, Game.GameManager.instance.currentGameMode.maxPlayerCount);
         }
     }
 

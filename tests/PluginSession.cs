@@ -85,6 +85,7 @@ namespace LanleVo.EightPlayers.Tests
         protected static NetworkManager Remote<TTransport>(bool host) where TTransport : NetworkTransport
         {
             GameObject remote = new GameObject("Remote peer");
+            UnityEngine.Object.DontDestroyOnLoad(remote);
             NetworkManager network = remote.AddComponent<NetworkManager>();
             network.NetworkConfig.NetworkTransport = remote.AddComponent<TTransport>();
             return (host ? network.StartHost() : network.StartClient()) ? network : null;
