@@ -24,6 +24,7 @@ public static class Program
         for (int index = 1; index < players; index++)
         {
             GameObject remote = new GameObject("Remote player " + index);
+            UnityEngine.Object.DontDestroyOnLoad(remote);
             NetworkManager network = remote.AddComponent<NetworkManager>();
             network.NetworkConfig.NetworkTransport = remote.AddComponent<OnlineNetworkTransport>();
             if (!network.StartClient()) Console.WriteLine("Player " + (index + 1) + " refused.");
