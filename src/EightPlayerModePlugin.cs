@@ -1578,7 +1578,7 @@ namespace LanleVo.EightPlayers
         /// </summary>
         internal static void ConfigureCursorLabelsForRound(object inGameMenu)
         {
-            if (inGameMenu == null) return;
+            if (inGameMenu == null || !IsOnlineModeActive()) return;
             GameManager manager = GameManager.instance;
             int roundIndex = manager == null || manager.networkVariables == null
                 ? 0 : Mathf.Max(0, manager.networkVariables.roundIndex.Value);

@@ -88,6 +88,16 @@ namespace LanleVo.EightPlayers.Tests
         }
 
         [Fact]
+        public void LocalGamesLeaveTheCursorLabelsAlone()
+        {
+            Find<MainMenu>().HostLocalGame();
+            Manager.networkVariables.roundIndex.Value = 1;
+            Manager.StartGame();
+            Assert.All(Manager.inGameMenu.playerCursors, cursor => Assert.True(cursor.playerNameLabel.color == Color.white));
+            Assert.Equal(4, Manager.inGameMenu.cursorSpawns.Length);
+        }
+
+        [Fact]
         public void OtherPerPlayerArraysWidenWhenTheGameFirstUsesThem()
         {
             HostOnline(6);
