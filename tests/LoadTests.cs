@@ -28,8 +28,9 @@ namespace LanleVo.EightPlayers.Tests
         public void UnloadRemovesPatchesRestoresCapsAndClearsState()
         {
             HostOnline(5);
-            Frames(3);
+            Manager.StartGame();
             UnityEngine.RenderTexture added = Manager.inGameRenderTexture[4];
+            UnityEngine.Material light = Find<FinishLine>().playerLightsMaterials[6];
             Assert.Equal(8, Manager.currentGameMode.maxPlayerCount);
 
             UnityEngine.Object.Destroy(BepInEx.Bootstrap.Chainloader.ManagerObject);
@@ -39,6 +40,7 @@ namespace LanleVo.EightPlayers.Tests
             Assert.All(UnityEngine.Resources.FindObjectsOfTypeAll<GameMode>().Where(mode => mode.isMultiplayer),
                 mode => Assert.Equal(4, mode.maxPlayerCount));
             Assert.True(added == null);
+            Assert.True(light == null);
             Assert.Null(EightPlayerModePlugin.Instance);
             Assert.False(EightPlayerModePlugin.OnlineModeArmed);
             Assert.False(EightPlayerModePlugin.IsOnlineModeActive());
