@@ -58,8 +58,7 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        internal ConfigEntry(string description, T value) { Description = description; Value = value; }
-        public string Description { get; }
+        internal ConfigEntry(T value) { Value = value; }
         public T Value { get; set; }
     }
 
@@ -89,10 +88,10 @@ namespace BepInEx.Configuration
         {
             descriptions[section + "." + key] = description;
             if (Section(section).TryGetValue(key, out string text))
-                return new ConfigEntry<T>(description, (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture));
+                return new ConfigEntry<T>((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture));
             Section(section)[key] = Format(defaultValue);
             Save();
-            return new ConfigEntry<T>(description, defaultValue);
+            return new ConfigEntry<T>(defaultValue);
         }
 
         private Dictionary<string, string> Section(string name)

@@ -210,14 +210,10 @@ namespace Game
     public class FinishLine : MonoBehaviour
     {
         public Material[] playerLightsMaterials;
-        private bool[] lit;
-
-        private void Awake() { lit = new bool[playerLightsMaterials.Length]; }
-
-        public void LightFor(int playerIndex)
+        /// <summary>Every player's light starts off.</summary>
+        private void Awake()
         {
-            lit[playerIndex] = true;
-            playerLightsMaterials[playerIndex].color = Color.green;
+            foreach (Material light in playerLightsMaterials) light.color = Color.white;
         }
     }
 

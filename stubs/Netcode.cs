@@ -26,7 +26,6 @@ namespace Unity.Netcode
 
     public class NetworkVariable<T>
     {
-        public NetworkVariable() { }
         public NetworkVariable(T value) { Value = value; }
         public T Value { get; set; }
     }
@@ -48,7 +47,6 @@ namespace Unity.Netcode
         public NetworkConfig NetworkConfig = new NetworkConfig();
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         /// <summary>Answers whether a client asking to join is let in.</summary>
@@ -86,7 +84,7 @@ namespace Unity.Netcode
             if (host != null && host.clients.Remove(this)) host.OnClientDisconnectCallback?.Invoke(LocalClientId);
             Hosts.Remove(this);
             host = null;
-            IsListening = IsServer = IsClient = false;
+            IsListening = IsServer = false;
             CustomMessagingManager = null;
         }
 
@@ -94,7 +92,6 @@ namespace Unity.Netcode
         {
             IsListening = true;
             IsServer = server;
-            IsClient = true;
             LocalClientId = clientId;
             CustomMessagingManager = new CustomMessagingManager(this);
         }

@@ -151,7 +151,6 @@ namespace UnityEngine
         public static implicit operator bool(Object obj) { return !ReferenceEquals(obj, null) && !obj.destroyed; }
         public override bool Equals(object other) { return ReferenceEquals(this, other); }
         public override int GetHashCode() { return instanceId; }
-        public override string ToString() { return name + " (" + GetType().Name + ")"; }
     }
 
     public class ScriptableObject : Object
@@ -240,7 +239,6 @@ namespace UnityEngine
         private bool selfActive = true;
         private Scene ownScene;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
         public GameObject(string name, params Type[] components)
@@ -423,14 +421,12 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; }
 
         internal static void Advance(float step)
         {
             deltaTime = step;
-            time += step;
             unscaledTime += step;
         }
     }

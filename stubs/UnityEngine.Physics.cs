@@ -93,7 +93,6 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        private bool created;
         public int depth;
 
         public RenderTexture(int width, int height, int depth)
@@ -107,9 +106,8 @@ namespace UnityEngine
         public RenderTexture(RenderTexture textureToCopy)
             : this(textureToCopy.width, textureToCopy.height, textureToCopy.depth) { }
 
-        public bool Create() { created = true; return true; }
-        public void Release() { created = false; }
-        public bool IsCreated() { return created; }
+        public bool Create() { return true; }
+        public void Release() { }
     }
 
     public class Material : Object

@@ -114,7 +114,6 @@ namespace LanleVo.EightPlayers.Tests
             FinishLine finish = Find<FinishLine>();
             Assert.Equal(8, finish.playerLightsMaterials.Length);
             Assert.NotSame(finish.playerLightsMaterials[1], finish.playerLightsMaterials[5]);
-            finish.LightFor(7);
 
             EndGamePlatform podium = Find<EndGamePlatform>();
             for (int index = 0; index < 6; index++) GameManager.Players[index].rank.Value = index + 2;
