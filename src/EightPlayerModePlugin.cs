@@ -4026,10 +4026,10 @@ namespace LanleVo.EightPlayers
                     scoreChunk.rank < ExtendedRacePlaceCount ||
                     scoreChunk.rank >= MaxPlayers) return true;
                 int displayedPlace = scoreChunk.rank + 1;
-                // The rank is overwritten on the chunk passed in; the shown place was computed
-                // beforehand.
+                // The chunk passed in asks for rank 3's text, then gets its own rank back.
                 scoreChunk.rank = 3;
                 string localizedText = TextProcessor.GetChunkText(scoreChunk);
+                scoreChunk.rank = displayedPlace - 1;
                 int placeIndex = localizedText.IndexOf(
                     "    ", StringComparison.Ordinal);
                 if (placeIndex >= 0)

@@ -163,7 +163,9 @@ namespace LanleVo.EightPlayers.Tests
             player.rank.Value = 3;
             Assert.Equal(7, ScoreChunk.GetScore(player, ScoreChunkType.Racing));
 
-            Assert.Equal("Racing    6", TextProcessor.GetChunkText(new ScoreChunk { type = ScoreChunkType.Racing, rank = 5 }));
+            ScoreChunk sixth = new ScoreChunk { type = ScoreChunkType.Racing, rank = 5 };
+            Assert.Equal("Racing    6", TextProcessor.GetChunkText(sixth));
+            Assert.Equal(5, sixth.rank);
             Assert.Equal("Racing    3", TextProcessor.GetChunkText(new ScoreChunk { type = ScoreChunkType.Racing, rank = 2 }));
         }
 
