@@ -82,6 +82,7 @@ namespace Unity.Netcode
         {
             foreach (NetworkManager client in clients.ToList()) client.Shutdown();
             if (host != null && host.clients.Remove(this)) host.OnClientDisconnectCallback?.Invoke(LocalClientId);
+            if (IsServer) OnClientDisconnectCallback?.Invoke(ServerClientId);
             Hosts.Remove(this);
             host = null;
             IsListening = IsServer = false;

@@ -43,7 +43,7 @@ namespace LanleVo.EightPlayers.Tests
         {
             HostOnline(1);
             Manager.networkManager.Shutdown();
-            SceneManagerLoadMainMenu();
+            UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
             Find<MainMenu>().HostLocalGame();
             Assert.False(EightPlayerModePlugin.IsOnlineModeActive());
             Assert.All(Modes.Where(mode => mode.isMultiplayer), mode => Assert.Equal(4, mode.maxPlayerCount));
@@ -69,12 +69,6 @@ namespace LanleVo.EightPlayers.Tests
             Assert.Null(JoinRemote());
             Manager.SpawnPlayerServerRpc(99);
             Assert.Equal(8, GameManager.Players.Count);
-        }
-
-        private static void SceneManagerLoadMainMenu()
-        {
-            GameManager.Players.Clear();
-            UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
         }
     }
 }
