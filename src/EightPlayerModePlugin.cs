@@ -2280,10 +2280,19 @@ namespace LanleVo.EightPlayers
         }
 
         /// <summary>
-        /// Full reset for a new session, revision included.
+        /// Full reset for a new session, revision included. An automatic adjustment still in the
+        /// rules is undone first, as ApplyDynamicScoringRules would, so it cannot stack.
         /// </summary>
         private static void ResetDynamicScoringSession()
         {
+            GameManager manager = GameManager.instance;
+            if (HasDynamicScoringSnapshot && manager != null && manager.networkVariables != null)
+            {
+                CustomGameRules rules = manager.networkVariables.currentGameRules.Value;
+                RestorePreviouslyAdjustedScoringFields(
+                    ref rules, BaseScoringRules, LastAdjustedScoringRules);
+                manager.networkVariables.SetRules(rules);
+            }
             ResetDynamicScoringCustomization();
             DynamicScoringRevision = 0;
         }

@@ -72,6 +72,12 @@ namespace LanleVo.EightPlayers.Tests
             JoinRemote();
             Frames(3);
             Assert.Equal(new[] { 30, 6, 5, 4, 3 }, Points(Rules));
+
+            Manager.networkManager.Shutdown();
+            UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
+            HostOnline(6);
+            Frames(3);
+            Assert.Equal(new[] { 30, 6, 5, 4, 3 }, Points(Rules));
         }
 
         [Fact]
