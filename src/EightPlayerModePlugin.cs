@@ -340,7 +340,8 @@ namespace LanleVo.EightPlayers
         /// <summary>
         /// Tears everything down in this order: the message handler, the patches, the native mode
         /// limits, the owned textures and materials, and finally every static cache and flag, so a
-        /// new instance starts from empty state.
+        /// new instance starts from empty state; the scoring reset also undoes an automatic
+        /// adjustment still in the rules.
         /// </summary>
         private void OnDestroy()
         {
@@ -368,7 +369,6 @@ namespace LanleVo.EightPlayers
             }
             GeneratedMaterials.Clear();
             ClassicPlayerCountBadgeReported = false;
-            HasDynamicScoringSnapshot = false;
             LastDynamicScoringPlayerCount = -1;
             ResetDynamicScoringSession();
             DynamicRacePlaceRuleOptions.Clear();

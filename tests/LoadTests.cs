@@ -32,6 +32,7 @@ namespace LanleVo.EightPlayers.Tests
             UnityEngine.RenderTexture added = Manager.inGameRenderTexture[4];
             UnityEngine.Material light = Find<FinishLine>().playerLightsMaterials[6];
             Assert.Equal(8, Manager.currentGameMode.maxPlayerCount);
+            Assert.Equal(25, Manager.networkVariables.currentGameRules.Value.pointsToWin);
 
             UnityEngine.Object.Destroy(BepInEx.Bootstrap.Chainloader.ManagerObject);
             Frames(1);
@@ -41,6 +42,7 @@ namespace LanleVo.EightPlayers.Tests
                 mode => Assert.Equal(4, mode.maxPlayerCount));
             Assert.True(added == null);
             Assert.True(light == null);
+            Assert.Equal(20, Manager.networkVariables.currentGameRules.Value.pointsToWin);
             Assert.Null(EightPlayerModePlugin.Instance);
             Assert.False(EightPlayerModePlugin.OnlineModeArmed);
             Assert.False(EightPlayerModePlugin.IsOnlineModeActive());
