@@ -58,9 +58,10 @@ namespace LanleVo.EightPlayers
             // by name. If either field is not found, its reference stays null.
             var field = AccessTools.Field(typeof(GameRulesOption), "nameLabel");
             nameGraphic = field == null ? null : field.GetValue(this) as Graphic;
-            // The color at Init is taken as the color when the row is not selected. LateUpdate
-            // uses it to restore the name when selection moves away.
-            if (nameGraphic != null) { deselectedNameColor = nameGraphic.color; hasDeselectedNameColor = true; }
+            // The color at the first Init is taken as the color when the row is not selected; a
+            // later Init may find the selected color. LateUpdate uses it to restore the name when
+            // selection moves away.
+            if (nameGraphic != null && !hasDeselectedNameColor) { deselectedNameColor = nameGraphic.color; hasDeselectedNameColor = true; }
             var buttonField = AccessTools.Field(typeof(GameRulesOption), "customButton");
             Component button = buttonField == null ? null : buttonField.GetValue(this) as Component;
             optionButtonObject = button == null ? null : button.gameObject;

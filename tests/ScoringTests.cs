@@ -99,6 +99,7 @@ namespace LanleVo.EightPlayers.Tests
             EventSystem.current.SetSelectedGameObject(rows[0].transform.Find("Button").gameObject);
             Frames(1);
             Assert.True(rows[0].transform.Find("Name").GetComponent<TMP_Text>().color == new Color(0.05882353f, 0.14901961f, 0.16862746f, 1f));
+            Find<GameRulesMenu>().BuildUI();
             EventSystem.current.SetSelectedGameObject(null);
             Frames(1);
             Assert.True(rows[0].transform.Find("Name").GetComponent<TMP_Text>().color == Color.white);
