@@ -12,7 +12,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Reflection;
 using System.Reflection.Emit;
 using BepInEx;
@@ -22,10 +21,8 @@ using Game;
 using Game.GameMode;
 using Game.Scores;
 using HarmonyLib;
-using Menus;
 using Menus.UI.Rules;
 using Player;
-using TMPro;
 using UI;
 using UI.ScoreBoard;
 using Unity.Collections;
@@ -33,7 +30,6 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Utils.Networking;
 using CustomGameRules = Game.GameManagerNetworkVariables.CustomGameRules;
 
 namespace LanleVo.EightPlayers

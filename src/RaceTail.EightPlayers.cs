@@ -4,21 +4,11 @@
  * Init uses reflection to find the base class's private name label and button. LateUpdate then
  * colors the name when that button is the current UI selection.
  */
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using BepInEx;
-using BepInEx.Unity.Mono;
 using Game;
 using HarmonyLib;
 using Menus.UI.Rules;
-using System.Reflection.Emit;
-using LanleVo.EightPlayers;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using TMPro;
-using UI;
-using UI.Networking;
 using UnityEngine.UI;
 
 

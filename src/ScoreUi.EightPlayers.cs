@@ -7,23 +7,11 @@
  * is forced into four columns by two rows, and the lobby and cursor guards pass their stored
  * references to EightPlayerModePlugin each frame.
  */
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using BepInEx;
-using BepInEx.Unity.Mono;
-using Game;
-using HarmonyLib;
-using Menus.UI.Rules;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection.Emit;
-using LanleVo.EightPlayers;
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using TMPro;
 using UI;
-using UI.Networking;
 using UnityEngine.UI;
 
 

@@ -1,5 +1,5 @@
-// Stand-in for the host game's menus (Menus, Menus.UI.Rules, UI.Networking) with their native
-// four: the main menu's host and join entry points, the lobby seats and status, the level
+// Stand-in for the host game's menus (Menus, Menus.UI.Rules) with their native four: the main
+// menu's host and join entry points, the lobby seats and joinable state, the level
 // select's best times, the in-game obstacle-selection cursors, and the rules menu with its
 // five native scoring options.
 using System.Linq;
@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Game;
 using Lobbies;
 using TMPro;
-using UI.Networking;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -39,7 +38,6 @@ namespace Menus
     public class LobbyMenu : MonoBehaviour
     {
         public LobbySeat[] playerSeats;
-        public LobbyStatusLabel statusLabel;
 
         private void Awake()
         {
@@ -59,7 +57,6 @@ namespace Menus
             Lobby lobby = GameManager.instance.lobby;
             if (lobby == null) return;
             lobby.Joinable = GameManager.Players.Count < 4;
-            if (statusLabel != null) statusLabel.Show(lobby, GameManager.Players.Count);
         }
     }
 
@@ -262,20 +259,6 @@ namespace Menus.UI.Rules
         private GameRulesOption[] AllOptions()
         {
             return rulesValues.options.SelectMany(list => list.gameRulesOptionList).Where(option => option != null).ToArray();
-        }
-    }
-}
-
-namespace UI.Networking
-{
-    /// <summary>Shows the online lobby's fill state.</summary>
-    public class LobbyStatusLabel : MonoBehaviour
-    {
-        public TMP_Text label;
-
-        public void Show(Lobby lobby, int players)
-        {
-            label.text = players.ToString() + "/" + lobby.MaxMembers.ToString() + (lobby.Joinable ? string.Empty : " (full)");
         }
     }
 }

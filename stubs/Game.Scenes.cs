@@ -9,7 +9,6 @@ using Menus.UI.Rules;
 using Player;
 using TMPro;
 using UI;
-using UI.Networking;
 using UI.ScoreBoard;
 using Unity.Netcode;
 using UnityEngine;
@@ -83,9 +82,6 @@ namespace Game
                 seat.nameLabel = Text("Name", seatObject.transform, "...");
                 return seat;
             }).ToArray();
-            LobbyStatusLabel status = Child("Status", lobbyCanvas.transform).AddComponent<LobbyStatusLabel>();
-            status.label = status.gameObject.AddComponent<TMP_Text>();
-            lobby.statusLabel = status;
 
             GameObject levelCanvas = CanvasRoot("LevelSelectCanvas");
             LevelSelect levelSelect = levelCanvas.AddComponent<LevelSelect>();
