@@ -38,7 +38,7 @@ namespace LanleVo.EightPlayers
     /// Harmony is created with PluginGuid, the same id as here, so UnpatchSelf in Awake and
     /// OnDestroy removes only the patches this plugin applied.
     /// </summary>
-    [BepInPlugin("lanlevo.eightplayers", "Slip & Skid - Eight Player Mode", "0.1.18")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     public sealed class EightPlayerModePlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "lanlevo.eightplayers";
@@ -310,7 +310,7 @@ namespace LanleVo.EightPlayers
             // Subscribed only after patching succeeds, and removed again in OnDestroy.
             SceneManager.sceneLoaded += OnSceneLoaded;
             Logger.LogInfo(
-                "Mode 8 joueurs 0.1.18 chargé. " +
+                "Mode 8 joueurs " + PluginVersion + " chargé. " +
                 "Limites réseau et compatibilité des grilles 4 -> 8 actives.");
             // The scene already active when the plugin loads raises no sceneLoaded event, so it is
             // initialized directly here.
@@ -1136,18 +1136,18 @@ namespace LanleVo.EightPlayers
             if (scoreElements == null || indicators == null) return;
             // Nothing to do when both arrays are already eight or longer; if only one array is
             // short, that one is still widened.
-            if (scoreElements.Length >= 8 && indicators.Length >= 8) return;
+            if (scoreElements.Length >= MaxPlayers && indicators.Length >= MaxPlayers) return;
             if (scoreElements.Length == 0 || indicators.Length == 0)
             {
                 Instance.Logger.LogError("Impossible d'étendre le classement : modèles UI absents.");
                 return;
             }
 
-            Array expandedElements = scoreElements.Length < 8
-                ? CloneComponentArray(scoreElements, 8, "EightPlayers_ScoreElement")
+            Array expandedElements = scoreElements.Length < MaxPlayers
+                ? CloneComponentArray(scoreElements, MaxPlayers, "EightPlayers_ScoreElement")
                 : scoreElements;
-            Array expandedIndicators = indicators.Length < 8
-                ? CloneComponentArray(indicators, 8, "EightPlayers_ScoreIndicator")
+            Array expandedIndicators = indicators.Length < MaxPlayers
+                ? CloneComponentArray(indicators, MaxPlayers, "EightPlayers_ScoreIndicator")
                 : indicators;
             if (expandedElements == null || expandedIndicators == null)
             {
@@ -1210,7 +1210,7 @@ namespace LanleVo.EightPlayers
                 scoreBar.GetType(), "finishModeTargets");
             RectTransform[] targets = targetsField == null
                 ? null : targetsField.GetValue(scoreBar) as RectTransform[];
-            if (targets == null || targets.Length >= 8) return;
+            if (targets == null || targets.Length >= MaxPlayers) return;
             if (targets.Length == 0 || targets.Any(target => target == null))
             {
                 Instance.Logger.LogError(
@@ -1220,7 +1220,7 @@ namespace LanleVo.EightPlayers
             // The cast to RectTransform[] works because CloneComponentArray creates the array with
             // the source's element type.
             RectTransform[] expanded = CloneComponentArray(
-                targets, 8, "EightPlayers_ScoreFinishTarget") as RectTransform[];
+                targets, MaxPlayers, "EightPlayers_ScoreFinishTarget") as RectTransform[];
             if (expanded == null) return;
             for (int index = 0; index < expanded.Length; index++)
             {
@@ -1371,14 +1371,14 @@ namespace LanleVo.EightPlayers
                 levelSelect.GetType(), "playerBestTimes");
             Array times = timesField == null
                 ? null : timesField.GetValue(levelSelect) as Array;
-            if (times == null || times.Length >= 8) return;
+            if (times == null || times.Length >= MaxPlayers) return;
             if (times.Length == 0)
             {
                 Instance.Logger.LogWarning(
                     "Aucun modèle de meilleur temps joueur dans la sélection de niveau.");
                 return;
             }
-            Array expanded = CloneComponentArray(times, 8, "EightPlayers_BestTime");
+            Array expanded = CloneComponentArray(times, MaxPlayers, "EightPlayers_BestTime");
             if (expanded == null) return;
             timesField.SetValue(levelSelect, expanded);
             Instance.Logger.LogInfo(
@@ -1446,7 +1446,7 @@ namespace LanleVo.EightPlayers
                 cardHolder.offsetMax = new Vector2(-requiredInset, offsetMax.y);
             }
             // Already eight spots: only the mirroring and the background are refreshed.
-            if (spawns.Length >= 8)
+            if (spawns.Length >= MaxPlayers)
             {
                 ConfigureCursorColumns(mainContainer, spawns);
                 return;
@@ -1723,7 +1723,7 @@ namespace LanleVo.EightPlayers
         {
             if (manager == null || !IsOnlineModeActive()) return;
             RenderTexture[] textures = manager.inGameRenderTexture;
-            if (textures == null || textures.Length >= 8) return;
+            if (textures == null || textures.Length >= MaxPlayers) return;
             if (textures.Length == 0 || textures.Any(texture => texture == null))
             {
                 Instance.Logger.LogError(
@@ -1772,7 +1772,7 @@ namespace LanleVo.EightPlayers
                 finishLine.GetType(), "playerLightsMaterials");
             Material[] materials = materialsField == null
                 ? null : materialsField.GetValue(finishLine) as Material[];
-            if (materials == null || materials.Length >= 8) return;
+            if (materials == null || materials.Length >= MaxPlayers) return;
             if (materials.Length == 0 || materials.Any(material => material == null))
             {
                 Instance.Logger.LogWarning(
