@@ -2184,10 +2184,10 @@ namespace LanleVo.EightPlayers
                 return 0;
             }
             EnsureDynamicTailScoresInitialized(rules);
-            int warningIndex =
+            int tailIndex =
                 placeIndex - ExtendedRacePlaceCount;
-            return DynamicTailScores[warningIndex].CompareTo(
-                DefaultDynamicTailScores[warningIndex]);
+            return DynamicTailScores[tailIndex].CompareTo(
+                DefaultDynamicTailScores[tailIndex]);
         }
 
         /// <summary>
@@ -2636,8 +2636,8 @@ namespace LanleVo.EightPlayers
             {
                 return;
             }
-            int increments = playerCount + (playerCount % 2);
-            obstacleCount = Math.Min(MaxPlayers, increments);
+            int evenPlayerCount = playerCount + (playerCount % 2);
+            obstacleCount = Math.Min(MaxPlayers, evenPlayerCount);
         }
 
         /// <summary>
@@ -4035,13 +4035,13 @@ namespace LanleVo.EightPlayers
                 scoreChunk.rank = 3;
                 string localizedText = TextProcessor.GetChunkText(scoreChunk);
                 scoreChunk.rank = displayedPlace - 1;
-                int placeIndex = localizedText.IndexOf(
+                int separatorIndex = localizedText.IndexOf(
                     "    ", StringComparison.Ordinal);
-                if (placeIndex >= 0)
+                if (separatorIndex >= 0)
                 {
-                    string suffix = localizedText.Substring(placeIndex + 4);
+                    string suffix = localizedText.Substring(separatorIndex + 4);
                     __result = localizedText.Substring(
-                                   0, placeIndex + 4) +
+                                   0, separatorIndex + 4) +
                                (suffix.Contains("4") ? suffix.Replace(
                                    "4", displayedPlace.ToString())
                                 : "#" + displayedPlace.ToString());

@@ -46,8 +46,8 @@ namespace LanleVo.EightPlayers
             base.Init(currentRules, onEnter);
             // The base class fields "nameLabel" and "customButton" are private, so they are read
             // by name. If either field is not found, its reference stays null.
-            var field = AccessTools.Field(typeof(GameRulesOption), "nameLabel");
-            nameGraphic = field == null ? null : field.GetValue(this) as Graphic;
+            var nameLabelField = AccessTools.Field(typeof(GameRulesOption), "nameLabel");
+            nameGraphic = nameLabelField == null ? null : nameLabelField.GetValue(this) as Graphic;
             // The color at the first Init is taken as the color when the row is not selected; a
             // later Init may find the selected color. LateUpdate uses it to restore the name when
             // selection moves away.
